@@ -319,4 +319,233 @@ namespace OvpnKlient
             }
         }
     }
+
+    /// <summary>
+    /// The main window: the profiles, import by link or file, connect, the live tiles and the log.
+    /// Engine reports from its own threads, so every handler marshals to the UI thread.
+    /// </summary>
+    class MainForm : Form
+    {
+        readonly Engine engine = new Engine();
+        readonly Label state = new Label(), error = new Label();
+        readonly ListBox list = new ListBox();
+        readonly TextBox link = new TextBox(), log = new TextBox();
+        readonly FlatBtn connect = new FlatBtn("", true);
+        readonly Tile tDur = new Tile(), tDown = new Tile(), tUp = new Tile(), tIp = new Tile(), tServer = new Tile(), tSub = new Tile();
+        readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 1000 };
+
+        public MainForm(string[] args)
+        {
+            Text = "OVPN Client";
+            StartPosition = FormStartPosition.CenterScreen;
+            ClientSize = new Size(S(720), S(660)); MinimumSize = new Size(S(560), S(520));
+            BackColor = Theme.Card; ForeColor = Theme.Text; Font = Theme.F(10);
+
+            var head = new GradientPanel { Dock = DockStyle.Top, Height = S(70), Padding = new Padding(S(16), S(10), S(16), S(6)) };
+            state.Dock = DockStyle.Fill; state.ForeColor = Color.White; state.BackColor = Color.Transparent; state.AutoEllipsis = true;
+            head.Controls.Add(state);
+            head.Controls.Add(new Label { Text = "OVPN Client", Dock = DockStyle.Top, Height = S(28), ForeColor = Color.White, BackColor = Color.Transparent, Font = Theme.F(14, FontStyle.Bold) });
+
+            var root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(S(12)), BackColor = Theme.Card };
+            for (int i = 0; i < 5; i++) root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+
+            list.Anchor = AnchorStyles.Left | AnchorStyles.Right; list.Height = S(96); list.DisplayMember = "Name";
+            list.BackColor = Theme.Card2; list.ForeColor = Theme.Text; list.BorderStyle = BorderStyle.FixedSingle;
+            list.SelectedIndexChanged += (s, e) => { Profile p = Chosen; if (p != null) Settings.Set("last", p.Id); Render(); };
+            root.Controls.Add(list);
+
+            // The link field and its button; Enter in the field imports too.
+            var linkRow = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Anchor = AnchorStyles.Left | AnchorStyles.Right, BackColor = Theme.Card };
+            linkRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); linkRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            link.Anchor = AnchorStyles.Left | AnchorStyles.Right; link.BackColor = Theme.Card2; link.ForeColor = Theme.Text;
+            var imp = new FlatBtn(Lang.T("Import", "Импорт"), false);
+            imp.Click += (s, e) => { if (link.Text.Trim().Length > 0) { ImportLink(link.Text.Trim()); link.Text = ""; } };
+            link.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) imp.PerformClick(); };
+            linkRow.Controls.Add(link); linkRow.Controls.Add(imp);
+            root.Controls.Add(linkRow);
+
+            var btns = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Left, BackColor = Theme.Card };
+            connect.Click += (s, e) => Toggle();
+            var file = new FlatBtn(Lang.T(".ovpn faýl", "Файл .ovpn"), false);
+            file.Click += (s, e) => {
+                using (var d = new OpenFileDialog { Filter = "OpenVPN (*.ovpn)|*.ovpn" })
+                    if (d.ShowDialog(this) == DialogResult.OK) ImportFile(d.FileName);
+            };
+            var set = new FlatBtn(Lang.T("Sazlamalar", "Настройки"), false);
+            set.Click += (s, e) => { using (var f = new SettingsForm(Engine.OpenVpnVersion())) f.ShowDialog(this); };
+            btns.Controls.Add(connect); btns.Controls.Add(file); btns.Controls.Add(set);
+            root.Controls.Add(btns);
+
+            var tiles = new TableLayoutPanel { ColumnCount = 3, RowCount = 2, Height = S(132), Anchor = AnchorStyles.Left | AnchorStyles.Right, BackColor = Theme.Card };
+            for (int i = 0; i < 3; i++) tiles.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3f));
+            for (int i = 0; i < 2; i++) tiles.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            tDur.Title = Lang.T("Wagt", "Время"); tDown.Title = Lang.T("Ýüklenen", "Получено"); tUp.Title = Lang.T("Iberilen", "Отправлено");
+            tIp.Title = Lang.T("Ýerli IP", "Локальный IP"); tServer.Title = Lang.T("Serwer", "Сервер"); tSub.Title = Lang.T("Abunalyk", "Подписка");
+            tiles.Controls.AddRange(new Control[] { tDur, tDown, tUp, tIp, tServer, tSub });
+            root.Controls.Add(tiles);
+
+            error.AutoSize = true; error.ForeColor = Theme.Red; error.MaximumSize = new Size(S(680), 0);
+            root.Controls.Add(error);
+
+            log.Multiline = true; log.ReadOnly = true; log.ScrollBars = ScrollBars.Vertical; log.Dock = DockStyle.Fill;
+            log.BackColor = Theme.Card2; log.ForeColor = Theme.Text2; log.Font = Theme.F(8.75f);
+            root.Controls.Add(log);
+
+            Controls.Add(root); Controls.Add(head);
+
+            engine.Changed += () => Ui(Render);
+            engine.LogLine += l => Ui(() => log.AppendText(l + Environment.NewLine));
+            timer.Tick += (s, e) => Render();
+            timer.Start();
+            Fill(null);
+            // The handle exists before any import thread reports back through BeginInvoke.
+            CreateHandle();
+            HandleArgs(args);
+        }
+
+        static int S(int v) { return (int)Math.Round(v * Program.S); }
+
+        Profile Chosen { get { return list.SelectedItem as Profile; } }
+
+        void Ui(Action a)
+        {
+            // BeginInvoke throws once the window is gone; a late report is then dropped.
+            try { BeginInvoke(a); } catch { }
+        }
+
+        /// <summary>Lists Store.All and selects p, else the profile remembered as "last".</summary>
+        void Fill(Profile p)
+        {
+            string id = p != null ? p.Id : Settings.Get("last", null);
+            list.Items.Clear();
+            foreach (Profile x in Store.All) list.Items.Add(x);
+            Profile sel = Store.All.FirstOrDefault(x => x.Id == id) ?? Store.All.FirstOrDefault();
+            if (sel != null) list.SelectedItem = sel;
+        }
+
+        /// <summary>
+        /// Handles start and second-launch arguments: --show raises the window, --tray is for
+        /// Program, every other line is a .ovpn file or a link.
+        /// </summary>
+        public void HandleArgs(string[] lines)
+        {
+            foreach (string raw in lines)
+            {
+                string a = (raw ?? string.Empty).Trim();
+                if (a.Length == 0 || a == "--tray") continue;
+                if (a == "--show")
+                {
+                    Show();
+                    if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+                    Activate();
+                }
+                else if (File.Exists(a)) ImportFile(a);
+                else ImportLink(a);
+            }
+        }
+
+        /// <summary>A profile with the same sub link is updated; any other is added.</summary>
+        Profile Save(string name, string cfg, string sub)
+        {
+            Profile p = sub == null ? null : Store.All.FirstOrDefault(x => x.SubUrl == sub);
+            if (p == null) { p = new Profile { SubUrl = sub }; Store.All.Add(p); }
+            p.Name = name; p.Config = cfg;
+            Store.Save();
+            Fill(p);
+            return p;
+        }
+
+        void ImportFile(string path)
+        {
+            try
+            {
+                string cfg = Sub.Normalize(File.ReadAllText(path));
+                Save(Sub.DefaultName(cfg, Path.GetFileNameWithoutExtension(path)), cfg, Sub.SubFromConfig(cfg));
+            }
+            catch (Exception e) { Dlg.Info(this, e.Message, true); }
+        }
+
+        /// <summary>Fetches off the UI thread; the app link's name wins over the server's.</summary>
+        void ImportLink(string raw)
+        {
+            string url, name;
+            if (!Sub.ParseAppLink(raw, out url, out name)) name = null;
+            string sub = Sub.NormalizeLink(raw);
+            new Thread(() =>
+            {
+                try
+                {
+                    Sub.Result r = Sub.Fetch(raw);
+                    Profile p = (Profile)Invoke(new Func<Profile>(() => Save(string.IsNullOrEmpty(name) ? r.Name : name, r.Config, sub)));
+                    Sub.FetchInfo(p);
+                    Ui(Render);
+                }
+                catch (Exception e) { Ui(() => Dlg.Info(this, e.Message, true)); }
+            }) { IsBackground = true, Name = "import" }.Start();
+        }
+
+        void Toggle()
+        {
+            if (engine.State != VpnState.Off) { engine.Stop(); return; }
+            Profile p = Chosen;
+            if (p != null) Connect(p);
+        }
+
+        void Connect(Profile p)
+        {
+            string user = null, pass = null;
+            if (p.Info.NeedsAuth && !AskLogin(out user, out pass)) return;
+            engine.Start(p, user, pass);
+        }
+
+        /// <summary>Asks the login and password; false on Cancel. An empty login does not close it.</summary>
+        bool AskLogin(out string user, out string pass)
+        {
+            using (var f = new Form { Text = Lang.T("Giriş", "Вход"), FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
+                MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
+                BackColor = Theme.Card, ForeColor = Theme.Text, Font = Theme.F(10), Padding = new Padding(S(14)) })
+            {
+                var u = new TextBox { Width = S(260) };
+                var pw = new TextBox { Width = S(260), UseSystemPasswordChar = true };
+                var ok = new FlatBtn(Lang.T("Birik", "Подключить"), true);
+                var no = new FlatBtn(Lang.T("Ýatyr", "Отмена"), false) { DialogResult = DialogResult.Cancel };
+                ok.Click += (s, e) => { if (u.Text.Trim().Length > 0) f.DialogResult = DialogResult.OK; };
+                var row = new FlowLayoutPanel { AutoSize = true };
+                row.Controls.Add(ok); row.Controls.Add(no);
+                var flow = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill };
+                flow.Controls.AddRange(new Control[] { new Label { Text = Lang.T("Login", "Логин"), AutoSize = true }, u,
+                    new Label { Text = Lang.T("Parol", "Пароль"), AutoSize = true }, pw, row });
+                f.Controls.Add(flow);
+                f.AcceptButton = ok; f.CancelButton = no;
+                bool r = f.ShowDialog(this) == DialogResult.OK;
+                user = u.Text.Trim(); pass = pw.Text;
+                return r;
+            }
+        }
+
+        void Render()
+        {
+            VpnState s = engine.State;
+            string[] words = { Lang.T("Öçük", "Отключено"), Lang.T("Birikýär...", "Подключение..."), Lang.T("Birikdi", "Подключено"),
+                               Lang.T("Täzeden birikýär...", "Переподключение..."), Lang.T("Öçürilýär...", "Отключение...") };
+            state.Text = words[(int)s] + (string.IsNullOrEmpty(engine.Detail) ? "" : " · " + engine.Detail);
+            connect.Text = s == VpnState.Off ? Lang.T("Birik", "Подключить") : Lang.T("Öçür", "Отключить");
+            tDur.Value = s == VpnState.Connected ? Util.Dur(DateTime.Now - engine.ConnectedAt) : "—";
+            tDown.Value = Util.Bytes(engine.BytesIn) + " · " + Util.Bytes((long)engine.SpeedIn) + "/s";
+            tUp.Value = Util.Bytes(engine.BytesOut) + " · " + Util.Bytes((long)engine.SpeedOut) + "/s";
+            tIp.Value = engine.LocalIp ?? "—";
+            tServer.Value = (engine.GeoNow != null ? engine.GeoNow.LabelWithCity : engine.RemoteIp ?? "—") + (engine.UsesXor ? " · XOR-mask" : "");
+            Dictionary<string, object> d = Sub.CachedInfo(Chosen);
+            long lim = Sub.Num(d, "limit");
+            tSub.Value = d == null ? "—" : Util.Date(Sub.Num(d, "expire")) + " · " + Util.Bytes(Sub.Num(d, "used")) + " / " + (lim > 0 ? Util.Bytes(lim) : "∞");
+            error.Text = engine.LastError ?? "";
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            base.OnFormClosing(e);
+            engine.StopAndWait(5000);
+        }
+    }
 }

@@ -123,7 +123,7 @@ namespace OvpnKlient
                           ? (Platform.Linux
                                  ? Lang.T("OpenVPN tapylmady. Terminalda: sudo apt install openvpn", "OpenVPN не найден. В терминале: sudo apt install openvpn")
                                  : Lang.T("OpenVPN tapylmady. OVPN Client gurnaýjysyny täzeden işlediň.", "OpenVPN не найден. Запустите установщик OVPN Client заново."))
-                          : "OVPN Client " + AppInfo.Version + (Platform.Linux ? " (Linux)" : " (Windows)") + "\nOpenVPN " + (ovpnVersion ?? "?") + "\n" + ovpn)
+                          : "OVPN Client " + Sub.AppVer + (Platform.Linux ? " (Linux)" : " (Windows)") + "\nOpenVPN " + (ovpnVersion ?? "?") + "\n" + ovpn)
             });
 
             // ---- Bottom buttons

@@ -37,7 +37,7 @@ namespace OvpnKlient
                 string latest = Str(d, "latest"), url = Str(d, "url");
                 // A parse failure on either version makes Newer return false, so an unreadable
                 // version never counts as an update.
-                if (!Newer(latest, AppInfo.Version)) return null;
+                if (!Newer(latest, Sub.AppVer)) return null;
                 // Only https download links are accepted; any other link means no update is
                 // reported.
                 if (!url.StartsWith("https://")) return null;
@@ -131,9 +131,9 @@ namespace OvpnKlient
                     string variant = Platform.Linux
                         ? (Platform.Which("dpkg") != null ? "deb" : "tar")
                         : (Environment.Is64BitOperatingSystem ? "x64" : "x86");
-                    var http = (HttpWebRequest)WebRequest.Create("https://updates.example/api/update?platform=" + Platform.Name + "&v=" + Uri.EscapeDataString(AppInfo.Version) + "&variant=" + variant);
+                    var http = (HttpWebRequest)WebRequest.Create("https://updates.example/api/update?platform=" + Platform.Name + "&v=" + Uri.EscapeDataString(Sub.AppVer) + "&variant=" + variant);
                     http.Timeout = 15000; http.ReadWriteTimeout = 15000;
-                    http.UserAgent = "OVPN-Client/" + AppInfo.Version + (Platform.Linux ? " (Linux)" : " (Windows)");
+                    http.UserAgent = "OVPN-Client/" + Sub.AppVer + (Platform.Linux ? " (Linux)" : " (Windows)");
                     Sub.AddAppHeaders(http);
                     string resp;
                     using (var hr = (HttpWebResponse)http.GetResponse())

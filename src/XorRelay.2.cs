@@ -64,7 +64,7 @@ namespace OvpnKlient
                 else if (k == "proto" && t.Length > 1) defProto = t[1];
                 else if ((k == "port" || k == "rport") && t.Length > 1) defPort = t[1];
             }
-            if (x.Scrambler == null || x.Scrambler.Method == ScrambleMethod.None)
+            if (x.Scrambler == null || x.Scrambler.Method == Scrambler.None)
                 throw new Exception("scramble ýok");
 
             var owner = new Dictionary<string, RelayEndpoint>();
