@@ -30,7 +30,7 @@ namespace OvpnKlient
 
         static GeoInfo IpWho(string ip)
         {
-            var d = Obj(Get("https://ipwho.is/" + ip
+            var d = Obj(Get(Settings.Get("geo_ipwho", "https://ipwho.is/") + ip
                 + "?fields=success,ip,country,country_code,city"
                 + (Lang.Ru ? "&lang=ru" : string.Empty)));
             object s;
@@ -46,7 +46,7 @@ namespace OvpnKlient
 
         static GeoInfo CountryIs(string ip)
         {
-            var d = Obj(Get("https://api.country.is/" + ip));
+            var d = Obj(Get(Settings.Get("geo_countryis", "https://api.country.is/") + ip));
             // This service returns only the code, so Name and City stay unset and LocalName
             // supplies the name from the table.
             var g = new GeoInfo { Ip = S(d, "ip"), Code = S(d, "country").ToUpperInvariant() };
@@ -56,7 +56,7 @@ namespace OvpnKlient
         static GeoInfo IpApi(string ip)
         {
             // The path is "json/" for the caller's own IP and "{ip}/json/" for a given one.
-            var d = Obj(Get("https://ipapi.co/" + (ip.Length == 0 ? string.Empty : ip + "/") + "json/"));
+            var d = Obj(Get(Settings.Get("geo_ipapi", "https://ipapi.co/") + (ip.Length == 0 ? string.Empty : ip + "/") + "json/"));
             var g = new GeoInfo { Ip = S(d, "ip"), Code = S(d, "country_code").ToUpperInvariant(),
                 Name = S(d, "country_name"), City = S(d, "city") };
             return g.Code.Length == 2 ? g : null;

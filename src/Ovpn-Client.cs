@@ -338,7 +338,7 @@ namespace OvpnKlient
         {
             Text = "OVPN Client";
             StartPosition = FormStartPosition.CenterScreen;
-            ClientSize = new Size(S(720), S(660)); MinimumSize = new Size(S(560), S(520));
+            ClientSize = new Size(S(720), S(720)); MinimumSize = new Size(S(560), S(600));
             BackColor = Theme.Card; ForeColor = Theme.Text; Font = Theme.F(10);
 
             var head = new GradientPanel { Dock = DockStyle.Top, Height = S(70), Padding = new Padding(S(16), S(10), S(16), S(6)) };
@@ -377,9 +377,11 @@ namespace OvpnKlient
             btns.Controls.Add(connect); btns.Controls.Add(file); btns.Controls.Add(set);
             root.Controls.Add(btns);
 
-            var tiles = new TableLayoutPanel { ColumnCount = 3, RowCount = 2, Height = S(132), Anchor = AnchorStyles.Left | AnchorStyles.Right, BackColor = Theme.Card };
+            // Server and subscription texts are long, so they span more columns.
+            var tiles = new TableLayoutPanel { ColumnCount = 3, RowCount = 3, Height = S(198), Anchor = AnchorStyles.Left | AnchorStyles.Right, BackColor = Theme.Card };
             for (int i = 0; i < 3; i++) tiles.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 33.3f));
-            for (int i = 0; i < 2; i++) tiles.RowStyles.Add(new RowStyle(SizeType.Percent, 50));
+            for (int i = 0; i < 3; i++) tiles.RowStyles.Add(new RowStyle(SizeType.Percent, 33.3f));
+            tiles.SetColumnSpan(tServer, 2); tiles.SetColumnSpan(tSub, 3);
             tDur.Title = Lang.T("Wagt", "Время"); tDown.Title = Lang.T("Ýüklenen", "Получено"); tUp.Title = Lang.T("Iberilen", "Отправлено");
             tIp.Title = Lang.T("Ýerli IP", "Локальный IP"); tServer.Title = Lang.T("Serwer", "Сервер"); tSub.Title = Lang.T("Abunalyk", "Подписка");
             tiles.Controls.AddRange(new Control[] { tDur, tDown, tUp, tIp, tServer, tSub });

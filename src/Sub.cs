@@ -14,7 +14,7 @@ namespace OvpnKlient
     static class Sub
     {
         public const string AppVer = "1.3.7";
-        public const string SiteUrl = "https://tunnel-app.example";
+        public static string SiteUrl { get { return Settings.Get("site_url", "https://tunnel-app.example"); } }
 
         /// <summary>
         /// Header failures are swallowed so that a settings problem never blocks the request

@@ -131,7 +131,7 @@ namespace OvpnKlient
                     string variant = Platform.Linux
                         ? (Platform.Which("dpkg") != null ? "deb" : "tar")
                         : (Environment.Is64BitOperatingSystem ? "x64" : "x86");
-                    var http = (HttpWebRequest)WebRequest.Create("https://updates.example/api/update?platform=" + Platform.Name + "&v=" + Uri.EscapeDataString(Sub.AppVer) + "&variant=" + variant);
+                    var http = (HttpWebRequest)WebRequest.Create(Settings.Get("update_url", "https://updates.example/api/update") + "?platform=" + Platform.Name + "&v=" + Uri.EscapeDataString(Sub.AppVer) + "&variant=" + variant);
                     http.Timeout = 15000; http.ReadWriteTimeout = 15000;
                     http.UserAgent = "OVPN-Client/" + Sub.AppVer + (Platform.Linux ? " (Linux)" : " (Windows)");
                     Sub.AddAppHeaders(http);

@@ -13,37 +13,6 @@ using Xunit;
 
 namespace OvpnKlient.Tests
 {
-    /// <summary>A loopback HTTP server for one test: answers every request with handle(path).</summary>
-    sealed class LoopSite : IDisposable
-    {
-        readonly HttpListener http = new HttpListener();
-        public readonly string Url;
-
-        public LoopSite(Func<string, HttpListenerResponse, string> handle)
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
-            Url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            http.Prefixes.Add(Url + "/");
-            http.Start();
-            new Thread(() =>
-            {
-                while (http.IsListening)
-                {
-                    try
-                    {
-                        var c = http.GetContext();
-                        byte[] b = Encoding.UTF8.GetBytes(handle(c.Request.Url.AbsolutePath, c.Response));
-                        c.Response.OutputStream.Write(b, 0, b.Length);
-                        c.Response.Close();
-                    }
-                    catch { }
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        public void Dispose() { http.Close(); }
-    }
-
     public class ImportTests
     {
         internal static string Cfg(string host, string extra = "")
