@@ -536,8 +536,10 @@ namespace OvpnKlient
             tDur.Value = s == VpnState.Connected ? Util.Dur(DateTime.Now - engine.ConnectedAt) : "—";
             tDown.Value = Util.Bytes(engine.BytesIn) + " · " + Util.Bytes((long)engine.SpeedIn) + "/s";
             tUp.Value = Util.Bytes(engine.BytesOut) + " · " + Util.Bytes((long)engine.SpeedOut) + "/s";
-            tIp.Value = engine.LocalIp ?? "—";
-            tServer.Value = (engine.GeoNow != null ? engine.GeoNow.LabelWithCity : engine.RemoteIp ?? "—") + (engine.UsesXor ? " · XOR-mask" : "");
+            // Engine keeps the last addresses after it stops; they are shown only while it runs.
+            bool live = s != VpnState.Off;
+            tIp.Value = live ? engine.LocalIp ?? "—" : "—";
+            tServer.Value = !live ? "—" : (engine.GeoNow != null ? engine.GeoNow.LabelWithCity : engine.RemoteIp ?? "—") + (engine.UsesXor ? " · XOR-mask" : "");
             Dictionary<string, object> d = Sub.CachedInfo(Chosen);
             long lim = Sub.Num(d, "limit");
             tSub.Value = d == null ? "—" : Util.Date(Sub.Num(d, "expire")) + " · " + Util.Bytes(Sub.Num(d, "used")) + " / " + (lim > 0 ? Util.Bytes(lim) : "∞");

@@ -58,15 +58,21 @@ namespace OvpnKlient.Tests
             return d;
         }
 
-        public StubSite()
+        /// <summary>A fresh copy of stubs/data in a new temporary folder.</summary>
+        public static string CopyData(string to)
         {
             string src = Path.Combine(Root, "stubs", "data");
             foreach (string f in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
             {
-                string to = Data + f.Substring(src.Length);
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
+                Directory.CreateDirectory(Path.GetDirectoryName(to + f.Substring(src.Length)));
+                File.Copy(f, to + f.Substring(src.Length));
             }
+            return to;
+        }
+
+        public StubSite()
+        {
+            CopyData(Data);
             int port = LoopSite.FreePort();
             Url = "http://127.0.0.1:" + port;
             proc = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "site.py") + "\" " + port + " \"" + Data + "\"") { UseShellExecute = false });
@@ -87,6 +93,39 @@ namespace OvpnKlient.Tests
         {
             try { proc.Kill(); proc.WaitForExit(); } catch { }
             Directory.Delete(Data, true);
+        }
+    }
+
+    /// <summary>stubs/vpn-server (OpenVPN on UDP and TCP, the scramble front) on free ports.</summary>
+    public sealed class VpnServer : IDisposable
+    {
+        readonly string work = Path.Combine(Path.GetTempPath(), "vpn-" + Guid.NewGuid().ToString("N"));
+        readonly string data = StubSite.CopyData(Path.Combine(Path.GetTempPath(), "vpn-data-" + Guid.NewGuid().ToString("N")));
+        readonly StringBuilder log = new StringBuilder();
+        readonly Process proc;
+
+        public VpnServer()
+        {
+            var si = new ProcessStartInfo("bash", "\"" + Path.Combine(StubSite.Root, "stubs", "vpn-server") + "\" \"" + work + "\" \"" + data + "\" " + LoopSite.FreePort())
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            proc = new Process { StartInfo = si };
+            proc.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+            proc.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+            proc.Start(); proc.BeginOutputReadLine(); proc.BeginErrorReadLine();
+            // Both servers are up when each has said so.
+            for (int i = 0; i < 300 && Log.Split(new[] { "Initialization Sequence Completed" }, StringSplitOptions.None).Length < 3; i++) Thread.Sleep(100);
+        }
+
+        public string Log { get { lock (log) return log.ToString(); } }
+
+        /// <summary>The profile that the server wrote for the demo subscription NAME.</summary>
+        public string Profile(string name) { return File.ReadAllText(Path.Combine(data, "subs", name + ".ovpn")); }
+
+        public void Dispose()
+        {
+            using (Process k = Process.Start("kill", proc.Id.ToString())) k.WaitForExit();
+            proc.WaitForExit(10000);
+            Directory.Delete(work, true); Directory.Delete(data, true);
         }
     }
 }
