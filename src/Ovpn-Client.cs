@@ -333,6 +333,12 @@ namespace OvpnKlient
         readonly FlatBtn connect = new FlatBtn("", true);
         readonly Tile tDur = new Tile(), tDown = new Tile(), tUp = new Tile(), tIp = new Tile(), tServer = new Tile(), tSub = new Tile();
         readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 1000 };
+        readonly NotifyIcon tray = new NotifyIcon { Icon = SystemIcons.Application, Text = "OVPN Client" };
+        readonly TableLayoutPanel banner = new TableLayoutPanel { Dock = DockStyle.Top, ColumnCount = 3, AutoSize = true, Visible = false, BackColor = Theme.Card2 };
+        readonly Label updText = new Label();
+        readonly FlatBtn updClose = new FlatBtn("✕", false);
+        Updater.Info upd;
+        bool startHidden, exiting;
 
         public MainForm(string[] args)
         {
@@ -394,19 +400,63 @@ namespace OvpnKlient
             log.BackColor = Theme.Card2; log.ForeColor = Theme.Text2; log.Font = Theme.F(8.75f);
             root.Controls.Add(log);
 
-            Controls.Add(root); Controls.Add(head);
+            // Update banner: the version and its notes, Download, and close unless it is forced.
+            banner.Padding = new Padding(S(12), S(6), S(12), S(6));
+            banner.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            updText.AutoSize = true; updText.Anchor = AnchorStyles.Left; updText.ForeColor = Theme.Text; updText.MaximumSize = new Size(S(520), 0);
+            var updGet = new FlatBtn(Lang.T("Ýükle", "Скачать"), true);
+            updGet.Click += (s, e) => Platform.OpenUrl(upd.Url);
+            updClose.Click += (s, e) => { Updater.Dismiss(upd); ShowUpdate(); };
+            banner.Controls.Add(updText); banner.Controls.Add(updGet); banner.Controls.Add(updClose);
+
+            Controls.Add(root); Controls.Add(banner); Controls.Add(head);
+
+            var mConn = new MSO("", null, (s, e) => Toggle());
+            var menu = new ContextMenuStrip();
+            menu.Items.AddRange(new ToolStripItem[] {
+                new MSO(Lang.T("Aç", "Открыть"), null, (s, e) => HandleArgs(new[] { "--show" })), mConn, new MSS(),
+                new MSO(Lang.T("Çykyş", "Выход"), null, (s, e) => { exiting = true; Close(); }) });
+            menu.Opening += (s, e) => mConn.Text = engine.State == VpnState.Off ? Lang.T("Birik", "Подключить") : Lang.T("Öçür", "Отключить");
+            tray.ContextMenuStrip = menu;
+            tray.DoubleClick += (s, e) => HandleArgs(new[] { "--show" });
+            tray.Visible = true;
+            startHidden = Array.IndexOf(args, "--tray") >= 0;
 
             engine.Changed += () => Ui(Render);
             engine.LogLine += l => Ui(() => log.AppendText(l + Environment.NewLine));
-            timer.Tick += (s, e) => Render();
+            timer.Tick += (s, e) => { Render(); Updater.Check(false, () => Ui(ShowUpdate)); };
             timer.Start();
             Fill(null);
             // The handle exists before any import thread reports back through BeginInvoke.
             CreateHandle();
             HandleArgs(args);
+            ShowUpdate();
+            Updater.Check(false, () => Ui(ShowUpdate));
+            Sub.PingSite();
+            Profile c = Chosen;
+            if (c != null && c.SubUrl != null && Sub.InfoAgeMs(c) > 30 * 60 * 1000)
+                ThreadPool.QueueUserWorkItem(_ => { Sub.FetchInfo(c); Ui(Render); });
+            // Runs once the message loop starts, so a login prompt has its window.
+            if (Settings.GetBool("autoconnect", false)) Ui(() => { if (Chosen != null) Connect(Chosen); });
         }
 
         static int S(int v) { return (int)Math.Round(v * Program.S); }
+
+        /// <summary>--tray: the first Show (Application.Run's) leaves the window hidden.</summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (startHidden) { startHidden = false; value = false; }
+            base.SetVisibleCore(value);
+        }
+
+        void ShowUpdate()
+        {
+            upd = Updater.Pending();
+            banner.Visible = upd != null;
+            if (upd == null) return;
+            updText.Text = Lang.T("Täze wersiýa ", "Новая версия ") + upd.Version + (upd.Notes.Length > 0 ? ": " + upd.Notes : "");
+            updClose.Visible = !upd.Force;
+        }
 
         Profile Chosen { get { return list.SelectedItem as Profile; } }
 
@@ -494,11 +544,27 @@ namespace OvpnKlient
             if (p != null) Connect(p);
         }
 
+        /// <summary>
+        /// Asks the login when the profile needs one; a profile with a sub link is first refreshed
+        /// from it (refresh_on_connect), off the UI thread. When that fails, its message goes to the
+        /// log and the stored config is used.
+        /// </summary>
         void Connect(Profile p)
         {
             string user = null, pass = null;
             if (p.Info.NeedsAuth && !AskLogin(out user, out pass)) return;
-            engine.Start(p, user, pass);
+            if (p.SubUrl == null || !Settings.GetBool("refresh_on_connect", true)) { engine.Start(p, user, pass); return; }
+            new Thread(() =>
+            {
+                try
+                {
+                    Sub.Result r = Sub.Fetch(p.SubUrl);
+                    Invoke(new Action(() => { p.Config = r.Config; Store.Save(); }));
+                    Sub.FetchInfo(p);
+                }
+                catch (Exception e) { Ui(() => log.AppendText("✖ " + e.Message + Environment.NewLine)); }
+                engine.Start(p, user, pass);
+            }) { IsBackground = true, Name = "refresh" }.Start();
         }
 
         /// <summary>Asks the login and password; false on Cancel. An empty login does not close it.</summary>
@@ -546,10 +612,20 @@ namespace OvpnKlient
             error.Text = engine.LastError ?? "";
         }
 
+        /// <summary>
+        /// With tray_close the window only hides; otherwise, and on the tray's Exit, a running VPN is
+        /// stopped and the program ends.
+        /// </summary>
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             base.OnFormClosing(e);
+            if (!exiting && e.CloseReason == CloseReason.UserClosing && Settings.GetBool("tray_close", !Platform.Linux))
+            {
+                e.Cancel = true; Hide();
+                return;
+            }
             engine.StopAndWait(5000);
+            tray.Dispose();
         }
     }
 }

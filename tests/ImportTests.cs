@@ -20,7 +20,7 @@ namespace OvpnKlient.Tests
             return "client\ndev tun\nremote " + host + " 1194 udp\n" + extra + "<ca>\nCERT\n</ca>\n";
         }
 
-        static void Pump(Func<bool> done)
+        internal static void Pump(Func<bool> done)
         {
             DateTime end = DateTime.Now.AddSeconds(20);
             while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
