@@ -426,6 +426,7 @@ namespace OvpnKlient
             engine.LogLine += l => Ui(() => log.AppendText(l + Environment.NewLine));
             timer.Tick += (s, e) => { Render(); Updater.Check(false, () => Ui(ShowUpdate)); };
             timer.Start();
+            Disposed += (s, e) => timer.Dispose();
             Fill(null);
             // The handle exists before any import thread reports back through BeginInvoke.
             CreateHandle();
