@@ -40,6 +40,18 @@ namespace OvpnKlient.Tests
         }
 
         [Fact]
+        public void DiagnosticsReportsTheSiteAndTheHelper()
+        {
+            using (var site = new StubSite())
+            {
+                Settings.Set("site_url", site.Url);
+                string r = Diag.Report();
+                Assert.Contains("Internet: ýetýär (HTTP 200)", r);
+                Assert.Contains("ovpn-helper: " + Platform.HelperPath(), r);
+            }
+        }
+
+        [Fact]
         public void GeoLookupFollowsSettingsAndFallsBackWhenIpwhoDeclines()
         {
             using (var site = new StubSite())

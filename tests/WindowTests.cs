@@ -60,7 +60,61 @@ namespace OvpnKlient.Tests
                 Assert.False(f.Visible);
                 f.HandleArgs(new[] { "--show" });
                 Assert.True(f.Visible);
+
+                // With tray_close, closing only hides the window.
+                Settings.Set("tray_close", true);
+                try { f.Close(); }
+                finally { Settings.Set("tray_close", false); }
+                Assert.False(f.Visible);
+                Assert.False(f.IsDisposed);
             }
+        }
+
+        [Fact]
+        public void StartUpChecksInAndAutoconnectsTheLastProfile()
+        {
+            using (var site = new StubSite())
+            {
+                Settings.Set("site_url", site.Url);
+                Settings.Set("stop_other_vpn", false);
+                var p = new Profile { Name = "auto", Config = ImportTests.Cfg("auto.test") };
+                Store.All.Add(p);
+                Settings.Set("last", p.Id);
+                Settings.Set("autoconnect", true);
+                try
+                {
+                    using (var f = new MainForm(new string[0]))
+                    {
+                        TextBox log = Find<TextBox>(f, t => t.Multiline);
+                        ImportTests.Pump(() => log.Text.Contains("▶") || log.Text.Contains("✖"));
+                        f.Close();
+                        Assert.Contains("▶ ovpn-helper", log.Text);
+                    }
+                    ImportTests.Pump(() => File.Exists(Path.Combine(site.Data, "pings.log")));
+                    Assert.Contains("POST /api/ping device=" + Sub.DeviceId() + " platform=linux version=" + Sub.AppVer, File.ReadAllText(Path.Combine(site.Data, "pings.log")));
+                }
+                finally { Settings.Set("autoconnect", false); Store.All.Remove(p); }
+            }
+        }
+
+        [Fact]
+        public void SettingsDialogWritesEachChoiceAndTheAutostartEntry()
+        {
+            string entry = Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), "autostart", "ovpn-client.desktop");
+            using (var f = new SettingsForm("2.6"))
+            {
+                Find<CheckBox>(f, c => c.Text.StartsWith("Birikmezden öň sub linkden")).Checked = false;
+                Assert.False(Settings.GetBool("refresh_on_connect", true));
+                Find<ComboBox>(f, c => c.Items.Contains("Русский")).SelectedIndex = 1;
+                Assert.Equal("ru", Settings.Get("lang", null));
+
+                CheckBox auto = Find<CheckBox>(f, c => c.Text.StartsWith("Ulgama girende"));
+                auto.Checked = true;
+                Assert.Contains("Exec=ovpn-client --tray", File.ReadAllText(entry));
+                auto.Checked = false;
+                Assert.False(File.Exists(entry));
+            }
+            Settings.Set("refresh_on_connect", true); Settings.Set("lang", "tm");
         }
 
         /// <summary>Chooses p, clicks Connect and waits until the engine has been started.</summary>
