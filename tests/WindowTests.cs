@@ -47,7 +47,7 @@ namespace OvpnKlient.Tests
                     Assert.Contains("\"Name\":\"handed-over.test\"", File.ReadAllText(profiles));
                     Assert.False(first.HasExited);
                 }
-                finally { first.Kill(); first.WaitForExit(); }
+                finally { first.Kill(); first.WaitForExit(); Directory.Delete(home, true); }
             }
         }
 
