@@ -15,7 +15,8 @@ namespace OvpnKlient
     /// <summary>
     /// Drives one OpenVPN process at a time through its management socket and reports state,
     /// traffic and errors through the LogLine and Changed events. State is written from launch,
-    /// management, output and exit threads without a lock; only the log tail is guarded by lk.
+    /// management, output and exit threads without a lock; lk guards the log tail, and the stop
+    /// flag against the start of the process.
     /// </summary>
     internal class Engine
     {
@@ -336,11 +337,17 @@ namespace OvpnKlient
                     WorkingDirectory = run
                 };
                 busyHwid = null;
-                proc = new Process { StartInfo = si, EnableRaisingEvents = true };
-                proc.OutputDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
-                proc.ErrorDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
-                proc.Exited += (s, e) => OnExit();
-                proc.Start();
+                lock (lk)
+                {
+                    // Stop found no process while the files were written, so none is started and
+                    // the launch ends here, cleaned up as after an exit.
+                    if (userStop) { OnExit(); return; }
+                    proc = new Process { StartInfo = si, EnableRaisingEvents = true };
+                    proc.OutputDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
+                    proc.ErrorDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
+                    proc.Exited += (s, e) => OnExit();
+                    proc.Start();
+                }
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
 
@@ -349,13 +356,14 @@ namespace OvpnKlient
                 DateTime conn = DateTime.Now.AddSeconds(15);
                 while (DateTime.Now < conn && !proc.HasExited)
                 {
+                    TcpClient c = null;
                     try
                     {
-                        var c = new TcpClient();
+                        c = new TcpClient();
                         c.Connect(IPAddress.Loopback, port);
                         mgmt = c; break;
                     }
-                    catch { Thread.Sleep(200); }
+                    catch { if (c != null) c.Close(); Thread.Sleep(200); }
                 }
                 if (mgmt == null) return;
 
@@ -434,11 +442,16 @@ namespace OvpnKlient
             Log("▶ " + Path.GetFileName(psi.FileName) + " " + psi.Arguments.Replace(authPath ?? "\0", "auth.txt"));
 
             busyHwid = null;
-            proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-            proc.OutputDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
-            proc.ErrorDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
-            proc.Exited += (s, e) => OnExit();
-            proc.Start();
+            lock (lk)
+            {
+                // Stop found no process while the files were written, so none is started.
+                if (userStop) { OnExit(); return; }
+                proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                proc.OutputDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
+                proc.ErrorDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
+                proc.Exited += (s, e) => OnExit();
+                proc.Start();
+            }
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
 
@@ -446,13 +459,14 @@ namespace OvpnKlient
             DateTime conn = DateTime.Now.AddSeconds(90); // pkexec açar satyrynyň jogabyna garaşmak mümkin
             while (DateTime.Now < conn && !proc.HasExited)
             {
+                TcpClient c = null;
                 try
                 {
-                    var c = new TcpClient();
+                    c = new TcpClient();
                     c.Connect(IPAddress.Loopback, port);
                     mgmt = c; break;
                 }
-                catch { Thread.Sleep(250); }
+                catch { if (c != null) c.Close(); Thread.Sleep(250); }
             }
             if (mgmt == null) return;
             NetworkStream ns = mgmt.GetStream();
@@ -694,13 +708,12 @@ namespace OvpnKlient
         /// <summary>
         /// Returns at once and works on a background thread. The exit event is signalled first,
         /// then SIGTERM is sent through management, and the process is killed after 10 s more.
-        /// OnExit later sets Off, except when no process was started.
+        /// OnExit later sets Off; when no process was started yet, the launch thread does.
         /// </summary>
         public void Stop()
         {
             if (State == VpnState.Off) return;
-            userStop = true;
-            SetState(VpnState.Stopping, "STOP");
+            lock (lk) { userStop = true; SetState(VpnState.Stopping, "STOP"); }
             Process p = proc;
             new Thread(() =>
             {
@@ -713,7 +726,6 @@ namespace OvpnKlient
                         Cmd("signal SIGTERM");
                         if (!p.WaitForExit(4000)) p.Kill();
                     }
-                    else if (p == null) SetState(VpnState.Off, "EXIT");
                 }
                 catch { }
             }) { IsBackground = true }.Start();
@@ -726,7 +738,7 @@ namespace OvpnKlient
         public void StopAndWait(int ms)
         {
             if (State == VpnState.Off) return;
-            userStop = true;
+            lock (lk) userStop = true;
             try
             {
                 if (exitEvt != null) exitEvt.Set();

@@ -51,6 +51,17 @@ namespace OvpnKlient.Tests
         }
 
         [Fact]
+        public void StopRightAfterStartStartsNoProcess()
+        {
+            Engine e = Start(vpn.Profile("demo"), "demo-pass");
+            e.Stop();
+            Assert.True(WaitFor(() => e.State == VpnState.Off), Why);
+            Thread.Sleep(3000);
+            Assert.Equal(VpnState.Off, e.State);
+            lock (log) Assert.DoesNotContain("Initialization Sequence Completed", log.ToString());
+        }
+
+        [Fact]
         public void WrongPasswordEndsOffWithTheRefusal()
         {
             Engine e = Start(vpn.Profile("demo"), "wrong");
