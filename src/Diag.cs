@@ -182,8 +182,9 @@ namespace OvpnKlient
             if (Platform.Linux)
                 return "Linux: sudo apt install openvpn";
             // Tls13 is an enum cast of the raw value, which is why an unsupported runtime can make
-            // this throw; the error is ignored.
-            try { System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | Tls13; } catch { }
+            // this throw; TLS 1.2 alone is then enabled.
+            try { System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | Tls13; }
+            catch { try { System.Net.ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { } }
             string arch = Environment.Is64BitOperatingSystem ? "amd64" : "x86";
             string tmp = Path.Combine(Path.GetTempPath(), "ovpn-client-openvpn.msi");
             bool got = false;

@@ -88,10 +88,9 @@ namespace OvpnKlient
             using (var sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             {
                 char[] buf = new char[16384];
-                // Only one Read call is made, so at most 16384 chars are returned and a body
-                // delivered in several chunks may come back cut short; the deserializer then
-                // throws and the caller moves to the next service.
-                int n = sr.Read(buf, 0, buf.Length);
+                // ReadBlock reads until the buffer is full or the body ends, so at most 16384
+                // chars are returned, however many chunks the body arrives in.
+                int n = sr.ReadBlock(buf, 0, buf.Length);
                 return new string(buf, 0, Math.Max(0, n));
             }
         }

@@ -326,9 +326,8 @@ namespace OvpnKlient
             string cd = resp.Headers["Content-Disposition"];
             if (cd != null && cd.Contains("filename="))
             {
-                // Takes everything after "filename=" with quotes and semicolons removed, so later
-                // header parameters would stay in the name.
-                filename = cd.Substring(cd.IndexOf("filename=") + 9).Replace("\"", "").Replace(";", "").Trim();
+                // Takes the text after "filename=" up to the next parameter, with quotes removed.
+                filename = cd.Substring(cd.IndexOf("filename=") + 9).Split(';')[0].Replace("\"", "").Trim();
                 if (filename.EndsWith(".ovpn")) filename = filename.Substring(0, filename.Length - 5);
             }
             resp.Close();

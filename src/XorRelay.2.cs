@@ -106,7 +106,7 @@ namespace OvpnKlient
                     string proto = t.Length > 3 ? t[3] : (inConn && cProto != null ? cProto : defProto);
 
                     // <connection> blokly remote portsuz/protosuz bolup biler
-                    if (inConn && t.Length <= 3 && cProto == null)
+                    if (inConn && t.Length <= 3 && (cProto == null || cPort == null))
                     {
                         cProto = ScanConn(lines, raw, "proto");
                         cPort = ScanConn(lines, raw, "port");
@@ -127,7 +127,8 @@ namespace OvpnKlient
                         ep.Host = host; ep.Port = rport; ep.Tcp = tcp;
                         // Start comes before LocalPort is read, because the rewritten remote line
                         // and the log message both need the bound loopback port.
-                        ep.Start(); ep.Prime();
+                        // A failed start stops this endpoint and those already started.
+                        try { ep.Start(); ep.Prime(); } catch { ep.Stop(); x.Dispose(); throw; }
                         owner[key2] = ep; x.Endpoints.Add(ep);
                         log("🛡 XOR-mask (" + x.Scrambler + "): 127.0.0.1:" + ep.LocalPort + " → " + host + ":" + rport + (tcp ? "/TCP" : "/UDP"));
                     }
