@@ -108,6 +108,7 @@ namespace OvpnKlient.Tests
             Assert.Equal("ovpn-helper: config not found: /nonexistent.ovpn", Helper("/nonexistent.ovpn 1 " + cfg));
             Assert.Equal("ovpn-helper: port is not a number: 12a", Helper(cfg + " 12a " + cfg));
             Assert.Equal("ovpn-helper: auth file not found: /nonexistent", Helper(cfg + " 1 " + cfg + " /nonexistent"));
+            System.IO.File.Delete(cfg);
         }
     }
 }

@@ -39,6 +39,7 @@ namespace OvpnKlient.Tests
                 Assert.Equal("https://site.test/sub/F1", p.SubUrl);
                 Assert.DoesNotContain("\r", p.Config);
             }
+            File.Delete(file);
         }
 
         [Fact]
